@@ -418,10 +418,9 @@ public partial class MainWindow : Window
                             break;
 
                         case MasterStates.WaitSsid:
-                            // "+ok=" plus a length above 7 needs at least four characters after
-                            // the prefix. "+ok=abcd" is accepted; "+ok=abc" is treated as no
-                            // answer until the count runs out.
-                            if (line.Length > 7 && line.Substring(0, 4).Equals("+ok="))
+                            // "+ok=" with at least one character after the prefix is the SSID;
+                            // a bare "+ok=" is treated as no answer until the count runs out.
+                            if (line.Length > 4 && line.Substring(0, 4).Equals("+ok="))
                             {
                                 string rssid = line.Substring(4, line.Length - 4);
 
