@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO.Ports;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -247,13 +248,17 @@ public partial class MainWindow : Window
             return;
         }
 
-        // Allow ASCII only: printable ASCII is 32-126 via char code
-        char c = (char)KeyInterop.VirtualKeyFromKey(key);
-        if (c < 32 || c >= 127)
+        // Allow ASCII only: the character the key types (MAPVK_VK_TO_CHAR) must be printable
+        // ASCII 32-126. Keys that type none (0), and Tab, which moves the focus, pass.
+        char c = (char)MapVirtualKey((uint)KeyInterop.VirtualKeyFromKey(key), 2);
+        if (c != 0 && c != '\t' && (c < 32 || c >= 127))
         {
             e.Handled = true;
         }
     }
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    static extern uint MapVirtualKey(uint uCode, uint uMapType);
 
     private void cmbSsid_DropDownOpened(object sender, EventArgs e)
     {
@@ -269,303 +274,313 @@ public partial class MainWindow : Window
     {
         string rxStr;
 
-        switch (masterState){
-            case MasterStates.Idle:
-                break;
+        // A port that fails or is unplugged during any step ends the session as in the read and
+        // write steps below.
+        try
+        {
+            switch (masterState){
+                case MasterStates.Idle:
+                    break;
 
-            case MasterStates.Connect:
-                serialPort.Write("\r\n");
-                masterState =  MasterStates.WaitConnectAck;
-                timer_100ms = 10;
-                break;
+                case MasterStates.Connect:
+                    serialPort.Write("\r\n");
+                    masterState =  MasterStates.WaitConnectAck;
+                    timer_100ms = 10;
+                    break;
 
-            // An echoed blank line means the adaptor is answering, so "AT+E" is sent and the next
-            // tick looks for one of the two replies below. Either reply moves straight to the read
-            // or write steps. Any other non-empty reply ends the session.
-            case MasterStates.WaitConnectAck:
-                rxStr = serialPort.ReadExisting();
-                if (rxStr.Length >= 2 && rxStr.Substring(0, 2).Equals("\r\n"))
-                {
-                    serialPort.Write("AT+E\r");
-                }
-                else if (rxStr.Length >= 11 && rxStr.Substring(0, 11).Equals("+ERR=-1\r\n\r\n"))
-                {
-                    masterState = writeCmd? MasterStates.SaveSsid : MasterStates.ReadSsid;
-                }
-                else if (rxStr.Length >= 13 && rxStr.Substring(0, 13).Equals("AT+E\n\r+ok\r\n\r\n"))
-                {
-                    masterState = writeCmd ? MasterStates.SaveSsid : MasterStates.ReadSsid;
-                }
-                else if (rxStr.Length == 0)
-                {
-                    // Ten silent ticks lead to the "+++" escape. With escapeRetry at 3, "+++" is
-                    // sent at most three times before giving up.
-                    if(--timer_100ms==0)
+                // An echoed blank line means the adaptor is answering, so "AT+E" is sent and the next
+                // tick looks for one of the two replies below. Either reply moves straight to the read
+                // or write steps. Any other non-empty reply ends the session.
+                case MasterStates.WaitConnectAck:
+                    rxStr = serialPort.ReadExisting();
+                    if (rxStr.Length >= 2 && rxStr.Substring(0, 2).Equals("\r\n"))
                     {
-                        escapeRetry = 3;
-                        masterState = MasterStates.SendEscape;
+                        serialPort.Write("AT+E\r");
                     }
-                    
-                }
-                else
-                {
-                    MultilineTextBox.AppendText("Error\r\n");
-                    MultilineTextBox.ScrollToEnd();
-
-                    ClosePort();
-                    lblConnectionStatus.Text = "Connection Error";
-                }
-                
-                break;
-
-            case MasterStates.SendEscape:
-                // Drops whatever is pending, so a stale byte is not taken as the 'a' answer to
-                // "+++".
-                rxStr = serialPort.ReadExisting();
-
-                serialPort.Write("+++");
-                MultilineTextBox.AppendText("Escape\r\n");
-                MultilineTextBox.ScrollToEnd();
-                
-                masterState = MasterStates.WaitEscapeAck;
-                timer_100ms = 10;
-                break;
-
-            case MasterStates.WaitEscapeAck:
-                if (serialPort.BytesToRead > 0)
-                {
-                    byte c = (byte)serialPort.ReadByte();
-                    if (c == (byte)'a')
+                    else if (rxStr.Length >= 11 && rxStr.Substring(0, 11).Equals("+ERR=-1\r\n\r\n"))
                     {
-                        serialPort.Write("a");
-                        timer_100ms = 5;
-                        masterState = MasterStates.WaitEscapeComplete;
+                        masterState = writeCmd? MasterStates.SaveSsid : MasterStates.ReadSsid;
+                    }
+                    else if (rxStr.Length >= 13 && rxStr.Substring(0, 13).Equals("AT+E\n\r+ok\r\n\r\n"))
+                    {
+                        masterState = writeCmd ? MasterStates.SaveSsid : MasterStates.ReadSsid;
+                    }
+                    else if (rxStr.Length == 0)
+                    {
+                        // Ten silent ticks lead to the "+++" escape. With escapeRetry at 3, "+++" is
+                        // sent at most three times before giving up.
+                        if(--timer_100ms==0)
+                        {
+                            escapeRetry = 3;
+                            masterState = MasterStates.SendEscape;
+                        }
+                    
                     }
                     else
                     {
-                        MultilineTextBox.AppendText("Escape Error\r\n");
+                        MultilineTextBox.AppendText("Error\r\n");
                         MultilineTextBox.ScrollToEnd();
+
+                        ClosePort();
+                        lblConnectionStatus.Text = "Connection Error";
                     }
-                }
-                else if(--timer_100ms==0)
-                {
-                    if(--escapeRetry==0)
+                
+                    break;
+
+                case MasterStates.SendEscape:
+                    // Drops whatever is pending, so a stale byte is not taken as the 'a' answer to
+                    // "+++".
+                    rxStr = serialPort.ReadExisting();
+
+                    serialPort.Write("+++");
+                    MultilineTextBox.AppendText("Escape\r\n");
+                    MultilineTextBox.ScrollToEnd();
+                
+                    masterState = MasterStates.WaitEscapeAck;
+                    timer_100ms = 10;
+                    break;
+
+                case MasterStates.WaitEscapeAck:
+                    if (serialPort.BytesToRead > 0)
+                    {
+                        byte c = (byte)serialPort.ReadByte();
+                        if (c == (byte)'a')
+                        {
+                            serialPort.Write("a");
+                            timer_100ms = 5;
+                            masterState = MasterStates.WaitEscapeComplete;
+                        }
+                        else
+                        {
+                            MultilineTextBox.AppendText("Escape Error\r\n");
+                            MultilineTextBox.ScrollToEnd();
+                        }
+                    }
+                    else if(--timer_100ms==0)
+                    {
+                        if(--escapeRetry==0)
+                        {
+                            ClosePort();
+                            lblConnectionStatus.Text = "Connection Error";
+
+                            MultilineTextBox.AppendText("Escape Timeout\r\n");
+                            MultilineTextBox.ScrollToEnd();
+
+                        }
+                        else
+                        {
+                            masterState = MasterStates.SendEscape;
+                        }
+                    }
+                    
+                    break;
+
+                case MasterStates.WaitEscapeComplete:
+                    rxStr = serialPort.ReadExisting();
+                    if (rxStr.Equals("+ok\r\n\r\n"))
+                    {
+                        // After the escape is confirmed, the handshake starts again from the blank
+                        // line. The exact match fails if the reply arrives split across ticks, and
+                        // then the count of 5 runs out.
+                        masterState = MasterStates.Connect;
+                    }
+                    else if (--timer_100ms == 0)
                     {
                         ClosePort();
                         lblConnectionStatus.Text = "Connection Error";
-
-                        MultilineTextBox.AppendText("Escape Timeout\r\n");
-                        MultilineTextBox.ScrollToEnd();
-
                     }
-                    else
+                    break;
+
+                default:
+                    try
                     {
-                        masterState = MasterStates.SendEscape;
-                    }
-                }
-                    
-                break;
+                        rxStr = serialPort.ReadExisting();
 
-            case MasterStates.WaitEscapeComplete:
-                rxStr = serialPort.ReadExisting();
-                if (rxStr.Equals("+ok\r\n\r\n"))
-                {
-                    // After the escape is confirmed, the handshake starts again from the blank
-                    // line. The exact match fails if the reply arrives split across ticks, and
-                    // then the count of 5 runs out.
-                    masterState = MasterStates.Connect;
-                }
-                else if (--timer_100ms == 0)
-                {
-                    ClosePort();
-                    lblConnectionStatus.Text = "Connection Error";
-                }
-                break;
-
-            default:
-                try
-                {
-                    rxStr = serialPort.ReadExisting();
-
-                    // Only text up to the first '\n' becomes the line. Anything after it is
-                    // discarded with the buffer.
-                    incomingBuffer += rxStr;
-                    int newlineIndex = incomingBuffer.IndexOf('\n');
-                    string line;
-                    if (newlineIndex >= 0)
-                    {
-                        line = incomingBuffer.Substring(0, newlineIndex).TrimEnd('\r');
-                        incomingBuffer = "";
-                    }
-                    else
-                    {
-                        line = "";
-                    }
-
-                    switch (masterState)
-                    {
-                        case MasterStates.ReadSsid:
-                            MultilineTextBox.AppendText("Read SSID\r\n");
-                            MultilineTextBox.ScrollToEnd();
-
-                            serialPort.Write("AT+WSSSIDA\r");
-
-                            // Bytes read earlier this tick are dropped here, so only the reply to
-                            // this command can be matched.
+                        // Only text up to the first '\n' becomes the line. Anything after it is
+                        // discarded with the buffer.
+                        incomingBuffer += rxStr;
+                        int newlineIndex = incomingBuffer.IndexOf('\n');
+                        string line;
+                        if (newlineIndex >= 0)
+                        {
+                            line = incomingBuffer.Substring(0, newlineIndex).TrimEnd('\r');
                             incomingBuffer = "";
-                            masterState = MasterStates.WaitSsid;
-                            timer_100ms = 5;
-                            break;
+                        }
+                        else
+                        {
+                            line = "";
+                        }
 
-                        case MasterStates.WaitSsid:
-                            // "+ok=" with at least one character after the prefix is the SSID;
-                            // a bare "+ok=" is treated as no answer until the count runs out.
-                            if (line.Length > 4 && line.Substring(0, 4).Equals("+ok="))
-                            {
-                                string rssid = line.Substring(4, line.Length - 4);
-
-                                MultilineTextBox.AppendText("SSID: " + rssid + "\r\n");
+                        switch (masterState)
+                        {
+                            case MasterStates.ReadSsid:
+                                MultilineTextBox.AppendText("Read SSID\r\n");
                                 MultilineTextBox.ScrollToEnd();
 
-                                cmbSsid.Text = rssid;
+                                serialPort.Write("AT+WSSSIDA\r");
 
-                                masterState = MasterStates.ReadPassword;
-                            }
-                            else
-                            {
-                                if (--timer_100ms == 0)
+                                // Bytes read earlier this tick are dropped here, so only the reply to
+                                // this command can be matched.
+                                incomingBuffer = "";
+                                masterState = MasterStates.WaitSsid;
+                                timer_100ms = 5;
+                                break;
+
+                            case MasterStates.WaitSsid:
+                                // "+ok=" with at least one character after the prefix is the SSID;
+                                // a bare "+ok=" is treated as no answer until the count runs out.
+                                if (line.Length > 4 && line.Substring(0, 4).Equals("+ok="))
                                 {
-                                    ClosePort();
-                                    lblConnectionStatus.Text = "No device response";
-                                }
-                            }
-                            break;
+                                    string rssid = line.Substring(4, line.Length - 4);
 
-                        case MasterStates.ReadPassword:
-                            MultilineTextBox.AppendText("Read Key\r\n");
-                            MultilineTextBox.ScrollToEnd();
-
-                            serialPort.Write("AT+WSKEYA\r");
-
-                            incomingBuffer = "";
-                            masterState = MasterStates.WaitPassword;
-                            timer_100ms = 5;
-                            break;
-
-                        case MasterStates.WaitPassword:
-                            if (line.Length > 7 && line.Substring(0, 4).Equals("+ok="))
-                            {
-                                    string key = line.Substring(4, line.Length - 4);
-                                    MultilineTextBox.AppendText("KEY: " + key + "\r\n");
+                                    MultilineTextBox.AppendText("SSID: " + rssid + "\r\n");
                                     MultilineTextBox.ScrollToEnd();
 
-                                    // The reply is expected as "<auth>,<cipher>,<key>". Any auth
-                                    // other than "WPAPSK" selects WPA2, and any cipher other than
-                                    // "AES" selects TKIP. A reply with no comma makes
-                                    // parameters[1] throw, which the catch reports as "COM Port
-                                    // Error".
-                                    string[] parameters = key.Split(',');
-                                    if (parameters[0].Equals("WPAPSK"))
-                                    {
-                                        rbWpa.IsChecked = true;
-                                    }
-                                    else
-                                    {
-                                        rbWpa2.IsChecked = true;
-                                    }
+                                    cmbSsid.Text = rssid;
 
-                                    if (parameters[1].Equals("AES"))
-                                    {
-                                        rbAes.IsChecked = true;
-                                    }
-                                    else
-                                    {
-                                        rbTkip.IsChecked = true;
-                                    }
-
-                                    ClosePort();
-                               
-                            }
-                            else
-                            {
-                                if (--timer_100ms == 0)
-                                {
-                                    ClosePort();
-                                    lblConnectionStatus.Text = "No device response";
+                                    masterState = MasterStates.ReadPassword;
                                 }
-                            }
-                            break;
-
-                        case MasterStates.SaveSsid:
-                            MultilineTextBox.AppendText("Save SSID\r\n");
-                            MultilineTextBox.ScrollToEnd();
-
-                            serialPort.Write("AT+WSSSIDA=" + cmbSsid.Text + "\r");
-
-                            incomingBuffer = "";
-                            masterState = MasterStates.WaitSaveSsid;
-                            timer_100ms = 5;
-                            break;
-
-                        case MasterStates.WaitSaveSsid:
-                            if (line.Length >= 3 && line.Substring(0, 3).Equals("+ok"))
-                            {
-                                masterState = MasterStates.SavePassword;
-                            }
-                            else
-                            {
-                                if (--timer_100ms == 0)
+                                else
                                 {
-                                    ClosePort();
-                                    lblConnectionStatus.Text = "No device response";
+                                    if (--timer_100ms == 0)
+                                    {
+                                        ClosePort();
+                                        lblConnectionStatus.Text = "No device response";
+                                    }
                                 }
-                            }
-                            break;
+                                break;
 
-                        case MasterStates.SavePassword:
-                            MultilineTextBox.AppendText("Save Password\r\n");
-                            MultilineTextBox.ScrollToEnd();
-
-                            // With no radio button checked this sends WPA2PSK and TKIP. Example:
-                            // WPA2 and AES with key "abc12345" gives
-                            // "AT+WSKEYA=WPA2PSK,AES,abc12345\r".
-                            string enc = rbWpa.IsChecked == true ? "WPAPSK" : "WPA2PSK";
-                            string mode = rbAes.IsChecked == true ? "AES" : "TKIP";
-                            serialPort.Write("AT+WSKEYA=" + enc + "," + mode + "," + txtPassword.Text + "\r");
-
-                            incomingBuffer = "";
-                            masterState = MasterStates.WaitSavePassword;
-                            timer_100ms = 5;
-                            break;
-
-                        case MasterStates.WaitSavePassword:
-                            if (line.Length >= 3 && line.Substring(0, 3).Equals("+ok"))
-                            {
-                                ClosePort();
-
-                                MultilineTextBox.AppendText("Completed\r\n");
+                            case MasterStates.ReadPassword:
+                                MultilineTextBox.AppendText("Read Key\r\n");
                                 MultilineTextBox.ScrollToEnd();
-                            }
-                            else
-                            {
-                                if (--timer_100ms == 0)
+
+                                serialPort.Write("AT+WSKEYA\r");
+
+                                incomingBuffer = "";
+                                masterState = MasterStates.WaitPassword;
+                                timer_100ms = 5;
+                                break;
+
+                            case MasterStates.WaitPassword:
+                                if (line.Length > 7 && line.Substring(0, 4).Equals("+ok="))
+                                {
+                                        string key = line.Substring(4, line.Length - 4);
+                                        MultilineTextBox.AppendText("KEY: " + key + "\r\n");
+                                        MultilineTextBox.ScrollToEnd();
+
+                                        // The reply is expected as "<auth>,<cipher>,<key>". Any auth
+                                        // other than "WPAPSK" selects WPA2, and any cipher other than
+                                        // "AES" selects TKIP. A reply with no comma makes
+                                        // parameters[1] throw, which the catch reports as "COM Port
+                                        // Error".
+                                        string[] parameters = key.Split(',');
+                                        if (parameters[0].Equals("WPAPSK"))
+                                        {
+                                            rbWpa.IsChecked = true;
+                                        }
+                                        else
+                                        {
+                                            rbWpa2.IsChecked = true;
+                                        }
+
+                                        if (parameters[1].Equals("AES"))
+                                        {
+                                            rbAes.IsChecked = true;
+                                        }
+                                        else
+                                        {
+                                            rbTkip.IsChecked = true;
+                                        }
+
+                                        ClosePort();
+                               
+                                }
+                                else
+                                {
+                                    if (--timer_100ms == 0)
+                                    {
+                                        ClosePort();
+                                        lblConnectionStatus.Text = "No device response";
+                                    }
+                                }
+                                break;
+
+                            case MasterStates.SaveSsid:
+                                MultilineTextBox.AppendText("Save SSID\r\n");
+                                MultilineTextBox.ScrollToEnd();
+
+                                serialPort.Write("AT+WSSSIDA=" + cmbSsid.Text + "\r");
+
+                                incomingBuffer = "";
+                                masterState = MasterStates.WaitSaveSsid;
+                                timer_100ms = 5;
+                                break;
+
+                            case MasterStates.WaitSaveSsid:
+                                if (line.Length >= 3 && line.Substring(0, 3).Equals("+ok"))
+                                {
+                                    masterState = MasterStates.SavePassword;
+                                }
+                                else
+                                {
+                                    if (--timer_100ms == 0)
+                                    {
+                                        ClosePort();
+                                        lblConnectionStatus.Text = "No device response";
+                                    }
+                                }
+                                break;
+
+                            case MasterStates.SavePassword:
+                                MultilineTextBox.AppendText("Save Password\r\n");
+                                MultilineTextBox.ScrollToEnd();
+
+                                // With no radio button checked this sends WPA2PSK and TKIP. Example:
+                                // WPA2 and AES with key "abc12345" gives
+                                // "AT+WSKEYA=WPA2PSK,AES,abc12345\r".
+                                string enc = rbWpa.IsChecked == true ? "WPAPSK" : "WPA2PSK";
+                                string mode = rbAes.IsChecked == true ? "AES" : "TKIP";
+                                serialPort.Write("AT+WSKEYA=" + enc + "," + mode + "," + txtPassword.Text + "\r");
+
+                                incomingBuffer = "";
+                                masterState = MasterStates.WaitSavePassword;
+                                timer_100ms = 5;
+                                break;
+
+                            case MasterStates.WaitSavePassword:
+                                if (line.Length >= 3 && line.Substring(0, 3).Equals("+ok"))
                                 {
                                     ClosePort();
-                                    lblConnectionStatus.Text = "No device response";
+
+                                    MultilineTextBox.AppendText("Completed\r\n");
+                                    MultilineTextBox.ScrollToEnd();
                                 }
-                            }
-                            break;
+                                else
+                                {
+                                    if (--timer_100ms == 0)
+                                    {
+                                        ClosePort();
+                                        lblConnectionStatus.Text = "No device response";
+                                    }
+                                }
+                                break;
+                        }
                     }
-                }
-                catch
-                {
-                    ClosePort();
-                    lblConnectionStatus.Text = "COM Port Error";
-                }
+                    catch
+                    {
+                        ClosePort();
+                        lblConnectionStatus.Text = "COM Port Error";
+                    }
 
-                break;
+                    break;
 
 
+            }
+        }
+        catch
+        {
+            ClosePort();
+            lblConnectionStatus.Text = "COM Port Error";
         }
 
     }
