@@ -330,7 +330,7 @@ public partial class MainWindow : Window
                 case MasterStates.SendEscape:
                     // Drops whatever is pending, so a stale byte is not taken as the 'a' answer to
                     // "+++".
-                    rxStr = serialPort.ReadExisting();
+                    serialPort.ReadExisting();
 
                     serialPort.Write("+++");
                     MultilineTextBox.AppendText("Escape\r\n");
@@ -344,7 +344,7 @@ public partial class MainWindow : Window
                     if (serialPort.BytesToRead > 0)
                     {
                         byte c = (byte)serialPort.ReadByte();
-                        if (c == (byte)'a')
+                        if (c == 'a')
                         {
                             serialPort.Write("a");
                             timer_100ms = 5;
@@ -587,7 +587,6 @@ public partial class MainWindow : Window
 
     private int openPort(string portName, int speed, bool reset)
     {
-        char[] ch;
         int ret = 0;
 
         if (portName != "")
@@ -597,8 +596,7 @@ public partial class MainWindow : Window
             // name.
             if (portName.Length > 4)
             {
-                ch = portName.ToCharArray();
-                if ((ch[portName.Length - 1] > '9') || (ch[portName.Length - 1] < '0'))
+                if ((portName[portName.Length - 1] > '9') || (portName[portName.Length - 1] < '0'))
                     portName = portName.Substring(0, portName.Length - 1);
             }
 
