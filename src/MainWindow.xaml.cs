@@ -431,12 +431,12 @@ public partial class MainWindow : Window
                                 // a bare "+ok=" is treated as no answer until the count runs out.
                                 if (line.Length > 4 && line.Substring(0, 4).Equals("+ok="))
                                 {
-                                    string rssid = line.Substring(4, line.Length - 4);
+                                    string ssid = line.Substring(4, line.Length - 4);
 
-                                    MultilineTextBox.AppendText("SSID: " + rssid + "\r\n");
+                                    MultilineTextBox.AppendText("SSID: " + ssid + "\r\n");
                                     MultilineTextBox.ScrollToEnd();
 
-                                    cmbSsid.Text = rssid;
+                                    cmbSsid.Text = ssid;
 
                                     masterState = MasterStates.ReadPassword;
                                 }
@@ -538,9 +538,9 @@ public partial class MainWindow : Window
                                 // With no radio button checked this sends WPA2PSK and TKIP. Example:
                                 // WPA2 and AES with key "abc12345" gives
                                 // "AT+WSKEYA=WPA2PSK,AES,abc12345\r".
-                                string enc = rbWpa.IsChecked == true ? "WPAPSK" : "WPA2PSK";
-                                string mode = rbAes.IsChecked == true ? "AES" : "TKIP";
-                                serialPort.Write("AT+WSKEYA=" + enc + "," + mode + "," + txtPassword.Text + "\r");
+                                string auth = rbWpa.IsChecked == true ? "WPAPSK" : "WPA2PSK";
+                                string cipher = rbAes.IsChecked == true ? "AES" : "TKIP";
+                                serialPort.Write("AT+WSKEYA=" + auth + "," + cipher + "," + txtPassword.Text + "\r");
 
                                 incomingBuffer = "";
                                 masterState = MasterStates.WaitSavePassword;
