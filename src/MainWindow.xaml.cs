@@ -242,7 +242,7 @@ public partial class MainWindow : Window
             return;
 
         // Block if max length reached
-        if (tb.Text.Length >= 16)
+        if (tb.Text.Length >= tb.MaxLength)
         {
             e.Handled = true;
             return;
