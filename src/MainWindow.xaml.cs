@@ -274,8 +274,7 @@ public partial class MainWindow : Window
     {
         string rxStr;
 
-        // A port that fails or is unplugged during any step ends the session as in the read and
-        // write steps below.
+        // A port that fails or is unplugged during any step ends the session.
         try
         {
             switch (masterState){
@@ -392,184 +391,176 @@ public partial class MainWindow : Window
                     break;
 
                 default:
-                    try
+                    rxStr = serialPort.ReadExisting();
+
+                    // Only text up to the first '\n' becomes the line. Anything after it is
+                    // discarded with the buffer.
+                    incomingBuffer += rxStr;
+                    int newlineIndex = incomingBuffer.IndexOf('\n');
+                    string line;
+                    if (newlineIndex >= 0)
                     {
-                        rxStr = serialPort.ReadExisting();
+                        line = incomingBuffer.Substring(0, newlineIndex).TrimEnd('\r');
+                        incomingBuffer = "";
+                    }
+                    else
+                    {
+                        line = "";
+                    }
 
-                        // Only text up to the first '\n' becomes the line. Anything after it is
-                        // discarded with the buffer.
-                        incomingBuffer += rxStr;
-                        int newlineIndex = incomingBuffer.IndexOf('\n');
-                        string line;
-                        if (newlineIndex >= 0)
-                        {
-                            line = incomingBuffer.Substring(0, newlineIndex).TrimEnd('\r');
+                    switch (masterState)
+                    {
+                        case MasterStates.ReadSsid:
+                            MultilineTextBox.AppendText("Read SSID\r\n");
+                            MultilineTextBox.ScrollToEnd();
+
+                            serialPort.Write("AT+WSSSIDA\r");
+
+                            // Bytes read earlier this tick are dropped here, so only the reply to
+                            // this command can be matched.
                             incomingBuffer = "";
-                        }
-                        else
-                        {
-                            line = "";
-                        }
+                            masterState = MasterStates.WaitSsid;
+                            timer_100ms = 5;
+                            break;
 
-                        switch (masterState)
-                        {
-                            case MasterStates.ReadSsid:
-                                MultilineTextBox.AppendText("Read SSID\r\n");
+                        case MasterStates.WaitSsid:
+                            // "+ok=" with at least one character after the prefix is the SSID;
+                            // a bare "+ok=" is treated as no answer until the count runs out.
+                            if (line.Length > 4 && line.Substring(0, 4).Equals("+ok="))
+                            {
+                                string ssid = line.Substring(4, line.Length - 4);
+
+                                MultilineTextBox.AppendText("SSID: " + ssid + "\r\n");
                                 MultilineTextBox.ScrollToEnd();
 
-                                serialPort.Write("AT+WSSSIDA\r");
+                                cmbSsid.Text = ssid;
 
-                                // Bytes read earlier this tick are dropped here, so only the reply to
-                                // this command can be matched.
-                                incomingBuffer = "";
-                                masterState = MasterStates.WaitSsid;
-                                timer_100ms = 5;
-                                break;
-
-                            case MasterStates.WaitSsid:
-                                // "+ok=" with at least one character after the prefix is the SSID;
-                                // a bare "+ok=" is treated as no answer until the count runs out.
-                                if (line.Length > 4 && line.Substring(0, 4).Equals("+ok="))
-                                {
-                                    string ssid = line.Substring(4, line.Length - 4);
-
-                                    MultilineTextBox.AppendText("SSID: " + ssid + "\r\n");
-                                    MultilineTextBox.ScrollToEnd();
-
-                                    cmbSsid.Text = ssid;
-
-                                    masterState = MasterStates.ReadPassword;
-                                }
-                                else
-                                {
-                                    if (--timer_100ms == 0)
-                                    {
-                                        ClosePort();
-                                        lblConnectionStatus.Text = "No device response";
-                                    }
-                                }
-                                break;
-
-                            case MasterStates.ReadPassword:
-                                MultilineTextBox.AppendText("Read Key\r\n");
-                                MultilineTextBox.ScrollToEnd();
-
-                                serialPort.Write("AT+WSKEYA\r");
-
-                                incomingBuffer = "";
-                                masterState = MasterStates.WaitPassword;
-                                timer_100ms = 5;
-                                break;
-
-                            case MasterStates.WaitPassword:
-                                if (line.Length > 7 && line.Substring(0, 4).Equals("+ok="))
-                                {
-                                        string key = line.Substring(4, line.Length - 4);
-                                        MultilineTextBox.AppendText("KEY: " + key + "\r\n");
-                                        MultilineTextBox.ScrollToEnd();
-
-                                        // The reply is expected as "<auth>,<cipher>,<key>". Any auth
-                                        // other than "WPAPSK" selects WPA2, and any cipher other than
-                                        // "AES" selects TKIP. A reply with no comma makes
-                                        // parameters[1] throw, which the catch reports as "COM Port
-                                        // Error".
-                                        string[] parameters = key.Split(',');
-                                        if (parameters[0].Equals("WPAPSK"))
-                                        {
-                                            rbWpa.IsChecked = true;
-                                        }
-                                        else
-                                        {
-                                            rbWpa2.IsChecked = true;
-                                        }
-
-                                        if (parameters[1].Equals("AES"))
-                                        {
-                                            rbAes.IsChecked = true;
-                                        }
-                                        else
-                                        {
-                                            rbTkip.IsChecked = true;
-                                        }
-
-                                        ClosePort();
-                               
-                                }
-                                else
-                                {
-                                    if (--timer_100ms == 0)
-                                    {
-                                        ClosePort();
-                                        lblConnectionStatus.Text = "No device response";
-                                    }
-                                }
-                                break;
-
-                            case MasterStates.SaveSsid:
-                                MultilineTextBox.AppendText("Save SSID\r\n");
-                                MultilineTextBox.ScrollToEnd();
-
-                                serialPort.Write("AT+WSSSIDA=" + cmbSsid.Text + "\r");
-
-                                incomingBuffer = "";
-                                masterState = MasterStates.WaitSaveSsid;
-                                timer_100ms = 5;
-                                break;
-
-                            case MasterStates.WaitSaveSsid:
-                                if (line.Length >= 3 && line.Substring(0, 3).Equals("+ok"))
-                                {
-                                    masterState = MasterStates.SavePassword;
-                                }
-                                else
-                                {
-                                    if (--timer_100ms == 0)
-                                    {
-                                        ClosePort();
-                                        lblConnectionStatus.Text = "No device response";
-                                    }
-                                }
-                                break;
-
-                            case MasterStates.SavePassword:
-                                MultilineTextBox.AppendText("Save Password\r\n");
-                                MultilineTextBox.ScrollToEnd();
-
-                                // With no radio button checked this sends WPA2PSK and TKIP. Example:
-                                // WPA2 and AES with key "abc12345" gives
-                                // "AT+WSKEYA=WPA2PSK,AES,abc12345\r".
-                                string auth = rbWpa.IsChecked == true ? "WPAPSK" : "WPA2PSK";
-                                string cipher = rbAes.IsChecked == true ? "AES" : "TKIP";
-                                serialPort.Write("AT+WSKEYA=" + auth + "," + cipher + "," + txtPassword.Text + "\r");
-
-                                incomingBuffer = "";
-                                masterState = MasterStates.WaitSavePassword;
-                                timer_100ms = 5;
-                                break;
-
-                            case MasterStates.WaitSavePassword:
-                                if (line.Length >= 3 && line.Substring(0, 3).Equals("+ok"))
+                                masterState = MasterStates.ReadPassword;
+                            }
+                            else
+                            {
+                                if (--timer_100ms == 0)
                                 {
                                     ClosePort();
+                                    lblConnectionStatus.Text = "No device response";
+                                }
+                            }
+                            break;
 
-                                    MultilineTextBox.AppendText("Completed\r\n");
+                        case MasterStates.ReadPassword:
+                            MultilineTextBox.AppendText("Read Key\r\n");
+                            MultilineTextBox.ScrollToEnd();
+
+                            serialPort.Write("AT+WSKEYA\r");
+
+                            incomingBuffer = "";
+                            masterState = MasterStates.WaitPassword;
+                            timer_100ms = 5;
+                            break;
+
+                        case MasterStates.WaitPassword:
+                            if (line.Length > 7 && line.Substring(0, 4).Equals("+ok="))
+                            {
+                                    string key = line.Substring(4, line.Length - 4);
+                                    MultilineTextBox.AppendText("KEY: " + key + "\r\n");
                                     MultilineTextBox.ScrollToEnd();
-                                }
-                                else
-                                {
-                                    if (--timer_100ms == 0)
+
+                                    // The reply is expected as "<auth>,<cipher>,<key>". Any auth
+                                    // other than "WPAPSK" selects WPA2, and any cipher other than
+                                    // "AES" selects TKIP. A reply with no comma makes
+                                    // parameters[1] throw, which the catch reports as "COM Port
+                                    // Error".
+                                    string[] parameters = key.Split(',');
+                                    if (parameters[0].Equals("WPAPSK"))
                                     {
-                                        ClosePort();
-                                        lblConnectionStatus.Text = "No device response";
+                                        rbWpa.IsChecked = true;
                                     }
+                                    else
+                                    {
+                                        rbWpa2.IsChecked = true;
+                                    }
+
+                                    if (parameters[1].Equals("AES"))
+                                    {
+                                        rbAes.IsChecked = true;
+                                    }
+                                    else
+                                    {
+                                        rbTkip.IsChecked = true;
+                                    }
+
+                                    ClosePort();
+                           
+                            }
+                            else
+                            {
+                                if (--timer_100ms == 0)
+                                {
+                                    ClosePort();
+                                    lblConnectionStatus.Text = "No device response";
                                 }
-                                break;
-                        }
-                    }
-                    catch
-                    {
-                        ClosePort();
-                        lblConnectionStatus.Text = "COM Port Error";
+                            }
+                            break;
+
+                        case MasterStates.SaveSsid:
+                            MultilineTextBox.AppendText("Save SSID\r\n");
+                            MultilineTextBox.ScrollToEnd();
+
+                            serialPort.Write("AT+WSSSIDA=" + cmbSsid.Text + "\r");
+
+                            incomingBuffer = "";
+                            masterState = MasterStates.WaitSaveSsid;
+                            timer_100ms = 5;
+                            break;
+
+                        case MasterStates.WaitSaveSsid:
+                            if (line.Length >= 3 && line.Substring(0, 3).Equals("+ok"))
+                            {
+                                masterState = MasterStates.SavePassword;
+                            }
+                            else
+                            {
+                                if (--timer_100ms == 0)
+                                {
+                                    ClosePort();
+                                    lblConnectionStatus.Text = "No device response";
+                                }
+                            }
+                            break;
+
+                        case MasterStates.SavePassword:
+                            MultilineTextBox.AppendText("Save Password\r\n");
+                            MultilineTextBox.ScrollToEnd();
+
+                            // With no radio button checked this sends WPA2PSK and TKIP. Example:
+                            // WPA2 and AES with key "abc12345" gives
+                            // "AT+WSKEYA=WPA2PSK,AES,abc12345\r".
+                            string auth = rbWpa.IsChecked == true ? "WPAPSK" : "WPA2PSK";
+                            string cipher = rbAes.IsChecked == true ? "AES" : "TKIP";
+                            serialPort.Write("AT+WSKEYA=" + auth + "," + cipher + "," + txtPassword.Text + "\r");
+
+                            incomingBuffer = "";
+                            masterState = MasterStates.WaitSavePassword;
+                            timer_100ms = 5;
+                            break;
+
+                        case MasterStates.WaitSavePassword:
+                            if (line.Length >= 3 && line.Substring(0, 3).Equals("+ok"))
+                            {
+                                ClosePort();
+
+                                MultilineTextBox.AppendText("Completed\r\n");
+                                MultilineTextBox.ScrollToEnd();
+                            }
+                            else
+                            {
+                                if (--timer_100ms == 0)
+                                {
+                                    ClosePort();
+                                    lblConnectionStatus.Text = "No device response";
+                                }
+                            }
+                            break;
                     }
 
                     break;
